@@ -834,9 +834,9 @@ namespace Resto.Front.Api.FenleTia
                 if (!use_fz54 && !(order is IDeliveryOrder))
                     Helper.Show(qrResponse.qr, sum);
 
-                // Stored before the printed flag is read so repeated calls for the same order
-                // reuse the stored record's flag and print the QR only once.
-                Storage.AddData(new SbpData { orderId = orderId, response = qrResponse, sum = sum, created = DateTime.Now }, true);
+                // The new record takes over the stored record's printed flag, so repeated calls for
+                // the same order print the QR only once.
+                Storage.AddData(new SbpData { orderId = orderId, response = qrResponse, sum = sum, created = DateTime.Now, printed = data?.printed == true }, true);
                 Storage.Save(orderId);
 
                 data = Storage.GetData(orderId);
