@@ -679,7 +679,7 @@ namespace Resto.Front.Api.FenleTia
                                     order.OpenTime.ToString("dd.MM.yyyy HH:mm:ss"),
                                     order.ResultSum,
                                     stateResponse.data?.data?.FirstOrDefault().qrcId,
-                                    stateResponse.data?.data?.FirstOrDefault().qrcId);
+                                    stateResponse.data?.data?.FirstOrDefault().trxId);
                                 string bankState = stateResponse.state_string;
                                 if (bankState == "ACCEPTED")
                                     text += "Оплата - операция завершена";

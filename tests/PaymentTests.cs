@@ -68,6 +68,16 @@ namespace Resto.Front.Api.FenleTia.Tests
         }
 
         [Fact]
+        public void StateChangeSlipCarriesTheBankTrxId()
+        {
+            Settings.Default["print_on_state_change"] = true;
+            var order = Host.AddOrder(250m);
+            string trxId = BillAndPay(order);
+            WaitFor(() => order.Status == OrderStatus.Closed);
+            Assert.Contains(Host.ReceiptPrinter.Printed, d => d.Value.Contains("trxId: " + trxId));
+        }
+
+        [Fact]
         public void BillCancelledCancelsTheUnpaidQr()
         {
             var order = Host.AddOrder(400m);
