@@ -21,6 +21,7 @@ namespace Resto.Front.Api.FenleTia.Tests
         public static readonly Bank Bank = new Bank(0, "merchant", "secret");
         public static readonly FrontHost Host;
         public static readonly PaymentType Torlenia = new PaymentType { Name = "СБП", PaymentSystemKey = "Torlenia" };
+        public static readonly SbpData EarlierRunRecord;
 
         static PluginTest()
         {
@@ -37,6 +38,7 @@ namespace Resto.Front.Api.FenleTia.Tests
             // A record that an earlier run of the plugin stored.
             new ListStorage<SbpData>("data.json").AddData(new SbpData { orderId = EarlierRunOrderId, status = OrderStatusEnum.PAID });
             Host.LoadPlugin(() => new FenleTia());
+            EarlierRunRecord = FenleTia.Storage.GetData(EarlierRunOrderId);
         }
 
         protected PluginTest()

@@ -19,7 +19,7 @@ namespace Resto.Front.Api.FenleTia.Tests
             Assert.True(Host.Notifications.BeforeDoCheque.HasObservers);
             Assert.True(Host.Notifications.CafeSessionOpening.HasObservers);
             Assert.Contains(Host.LogLines, l => l.Contains("PresentationFramework"));
-            Assert.Equal(OrderStatusEnum.PAID, FenleTia.Storage.GetData(EarlierRunOrderId).status);
+            Assert.Equal(OrderStatusEnum.PAID, EarlierRunRecord.status);
         }
     }
 }
