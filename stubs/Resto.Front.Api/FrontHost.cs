@@ -281,7 +281,7 @@ namespace Resto.Front.Api.Host
             string line = $"{DateTime.Now:HH:mm:ss.fff} {level} {message}";
             lock (LogLines)
                 LogLines.Add(line);
-            Console.WriteLine(line);
+            Console.Error.WriteLine(line);
         }
 
         private static void CheckCredentials(ICredentials credentials)
