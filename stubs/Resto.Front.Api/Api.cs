@@ -89,7 +89,6 @@ namespace Resto.Front.Api
     public interface IPaymentProcessor : IDisposable
     {
         string PaymentSystemKey { get; }
-        string PaymentSystemName { get; }
         bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context);
         void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
         void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
@@ -107,10 +106,7 @@ namespace Resto.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 
@@ -136,7 +132,6 @@ namespace Resto.Front.Api.Data.Common
 {
     public class EntityChangedEventArgs<T>
     {
-        public T Entity { get; set; }
     }
 }
 
@@ -179,7 +174,6 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderStatus
     {
         New,
-        Bill,
         Closed
     }
 
@@ -223,8 +217,7 @@ namespace Resto.Front.Api.Data.Payments
 {
     public enum FiscalPaymentTypeGroup
     {
-        Card,
-        Cash
+        Card
     }
 
     public interface IPaymentType
@@ -266,12 +259,10 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface IUser
     {
-        string Name { get; }
     }
 
     public interface ICredentials
     {
-        IUser User { get; }
     }
 }
 
@@ -285,10 +276,7 @@ namespace Resto.Front.Api.Data.View
 
     public enum InputDialogTypes
     {
-        Number,
-        String,
-        Card,
-        Barcode
+        Number
     }
 
     public interface IInputDialogResult
@@ -321,7 +309,6 @@ namespace Resto.Front.Api.Devices
     /// <summary>A printer as the host's operations address it.</summary>
     public interface IPrinterRef
     {
-        string Name { get; }
     }
 }
 
@@ -342,10 +329,7 @@ namespace Resto.Front.Api.Exceptions
     {
         public PaymentActionFailedException(string message, bool canRetry = false) : base(message)
         {
-            CanRetry = canRetry;
         }
-
-        public bool CanRetry { get; }
     }
 
     public class PaymentActionCancelledException : Exception

@@ -60,7 +60,6 @@ namespace Resto.Front.Api.Host
         public const string CashierPin = "1111";
 
         private readonly string dataFolder;
-        private readonly User cashier = new User { Name = "Кассир" };
 
         public FrontHost(string dataFolder)
         {
@@ -77,8 +76,8 @@ namespace Resto.Front.Api.Host
         public Terminal OtherTerminal { get; } = new Terminal { Name = "Касса 2" };
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
         public List<Order> Orders { get; } = new List<Order>();
-        public Printer ReceiptPrinter { get; } = new Printer { Name = "Чековый принтер" };
-        public Printer ReportPrinter { get; } = new Printer { Name = "Принтер отчётов" };
+        public Printer ReceiptPrinter { get; } = new Printer();
+        public Printer ReportPrinter { get; } = new Printer();
         public ViewManager ViewManager { get; } = new ViewManager();
         public List<string> Messages { get; } = new List<string>();
         public List<string> LogLines { get; } = new List<string>();
@@ -87,7 +86,6 @@ namespace Resto.Front.Api.Host
         public Dictionary<string, Func<object, Guid, object>> ExternalOperations { get; } = new Dictionary<string, Func<object, Guid, object>>();
         public IChequeTaskProcessor ChequeTaskProcessor { get; private set; }
         public IPaymentProcessor PaymentProcessor { get; private set; }
-        public bool CafeSessionsOpen { get; set; } = true;
 
         /// <summary>
         /// Constructs the plugin. WPF isn't on Mono, so a plugin whose constructor ends by starting a WPF
@@ -177,7 +175,7 @@ namespace Resto.Front.Api.Host
 
         public bool IsAllCafeSessionsOpen()
         {
-            return CafeSessionsOpen;
+            return true;
         }
 
         public IOrder TryGetOrderById(Guid orderId)
@@ -220,7 +218,7 @@ namespace Resto.Front.Api.Host
         {
             if (pin != CashierPin)
                 throw new UnauthorizedAccessException("Неверный пин-код");
-            return new Credentials { User = cashier };
+            return new Credentials();
         }
 
         public IEditSession CreateEditSession()
@@ -329,14 +327,8 @@ namespace Resto.Front.Api.Host
         public string Name { get; set; }
     }
 
-    public class User : IUser
-    {
-        public string Name { get; set; }
-    }
-
     public class Credentials : ICredentials
     {
-        public IUser User { get; set; }
     }
 
     public class Screen : IScreen
@@ -350,7 +342,6 @@ namespace Resto.Front.Api.Host
     /// <summary>Keeps every document that it prints.</summary>
     public class Printer : IPrinterRef, IReceiptPrinter
     {
-        public string Name { get; set; }
         public List<XElement> Printed { get; } = new List<XElement>();
 
         public bool Print(ReceiptSlip slip)

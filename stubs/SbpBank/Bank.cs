@@ -42,7 +42,7 @@ namespace SbpBank
                     throw new InvalidOperationException("QR " + qrcId + " is not active");
                 if (amount != qr.Amount)
                     throw new InvalidOperationException($"QR {qrcId} asks {qr.Amount}, not {amount}");
-                var transfer = new Transfer { TrxId = NewId("T"), QrcId = qrcId, Amount = amount };
+                var transfer = new Transfer { TrxId = NewId("T"), Amount = amount };
                 Transfers[transfer.TrxId] = transfer;
                 qr.Status = "ACCEPTED";
                 qr.TrxId = transfer.TrxId;
@@ -228,7 +228,6 @@ namespace SbpBank
     public class Transfer
     {
         public string TrxId { get; set; }
-        public string QrcId { get; set; }
         public long Amount { get; set; }
         public long Returned { get; set; }
         public bool Settled { get; set; }
