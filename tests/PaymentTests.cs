@@ -23,6 +23,16 @@ namespace Resto.Front.Api.FenleTia.Tests
         }
 
         [Fact]
+        public void BillQrGoesToTheReportPrinterWhenNotOnTheBill()
+        {
+            Settings.Default["print_on_precheque"] = false;
+            Settings.Default["print_on_receipt_printer"] = true;
+            var order = Host.AddOrder(100m);
+            Assert.Null(Host.Notifications.BillChequePrinting.Raise(order.Id));
+            Assert.Equal(Record(order).response.qr, Host.ReportPrinter.Printed.Last().Element("qrcode").Value);
+        }
+
+        [Fact]
         public void BillErrorsGiveNoCheque()
         {
             var zero = Host.AddOrder(0m);
@@ -45,6 +55,9 @@ namespace Resto.Front.Api.FenleTia.Tests
             Assert.Equal(1500m, TorleniaItem(order).Sum);
             Assert.Equal(OrderStatusEnum.PAID, Record(order).status);
             Assert.Contains($"Заказ {order.Number} оплачен", Host.Messages);
+            int qrs = Bank.Qrs.Count;
+            Assert.Null(Host.Notifications.BillChequePrinting.Raise(order.Id));
+            Assert.Equal(qrs, Bank.Qrs.Count);
         }
 
         [Fact]
