@@ -95,7 +95,7 @@ namespace Resto.Front.Api.FenleTia.Tests
             Assert.Equal(qr.Payload.Split('?')[0], cheque.AfterFooter.Element("qrcode").Value);
             Bank.Pay(qr.Id, 45000);
             WaitFor(() => order.Status == OrderStatus.Closed);
-            Assert.False(qr.Active);
+            WaitFor(() => !qr.Active);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace Resto.Front.Api.FenleTia.Tests
             WaitFor(() => order.Status == OrderStatus.Closed);
             Assert.Equal(1500m, TorleniaItem(order).Sum);
             Assert.Equal(OrderStatusEnum.PAID, Record(order).status);
-            Assert.Contains($"Заказ {order.Number} оплачен", Host.Messages);
+            WaitFor(() => { lock (Host.Messages) return Host.Messages.Contains($"Заказ {order.Number} оплачен"); });
             int qrs = Bank.Qrs.Count;
             Assert.Null(Host.Notifications.BillChequePrinting.Raise(order.Id));
             Assert.Equal(qrs, Bank.Qrs.Count);
