@@ -36,8 +36,7 @@ namespace Resto.Front.Api.FenleTia
 				{
 					return;
 				}
-				// The cast throws for any cheque task that is not a BillTask; the catch below then
-				// rethrows the same cast while logging.
+				// The cast throws for any cheque task that is not a BillTask; the catch below logs it.
 				SbpData data = FenleTia.Storage.GetData(((BillTask)chequeTask).OrderId);
 				// No stored data means the order was not paid through this plugin, so there is
 				// nothing to show.
@@ -59,7 +58,7 @@ namespace Resto.Front.Api.FenleTia
 			}
 			catch (Exception ex)
 			{
-				_logger.ErrorOrder("Failed to show QR code after cheque task", ((BillTask)chequeTask).OrderId, ex, "AfterDoCheckAction");
+				_logger.ErrorOrder("Failed to show QR code after cheque task", (chequeTask as BillTask)?.OrderId, ex, "AfterDoCheckAction");
 			}
 		}
 

@@ -128,6 +128,7 @@ namespace Resto.Front.Api.FenleTia.Tests
             Host.Notifications.BillChequePrinting.Raise(delivery.Id);
             foreach (var orderId in new[] { delivery.Id, Guid.NewGuid(), order.Id })
                 Host.ChequeTaskProcessor.AfterDoCheckAction(new BillTask { OrderId = orderId }, null, null, Host.ViewManager);
+            Host.ChequeTaskProcessor.AfterDoCheckAction(new ChequeTask(), null, null, Host.ViewManager);
             var shown = Assert.Single(Screen.Received);
             Assert.Equal(600m, (decimal)shown.body["data"]["sum"]);
         }
