@@ -76,14 +76,13 @@ namespace Resto.Front.Api.FenleTia
                 if (response == null)
                     throw new Exception("Неизвестный тип ответа банка");
 
-                // The status is saved as canceled before the bank code is checked, so a non-"000"
-                // answer still leaves the order canceled locally.
+                if (response.code != "000")
+                    throw new Exception($"Ошибка от банка: {response.code}");
+
+                // Saved as canceled only after the bank accepts the rollback.
                 data.status = OrderStatusEnum.CANCELED;
                 FenleTia.Storage.Save(orderId);
                 
-
-                if (response.code != "000")
-                    throw new Exception($"Ошибка от банка: {response.code}");
 
                 return true;
             }
@@ -133,8 +132,7 @@ namespace Resto.Front.Api.FenleTia
                 throw new Exception($"Ошибка от банка: {response.code}");
 
             data.status = OrderStatusEnum.CANCELED;
-            // Saves without an order id, so the change is not copied to other terminals.
-            FenleTia.Storage.Save();
+            FenleTia.Storage.Save(data.orderId);
         }
 
         /// <summary>
@@ -201,8 +199,8 @@ namespace Resto.Front.Api.FenleTia
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            // Polls once a second for up to 3 minutes; on timeout the order is still marked
-            // canceled.
+            // Polls once a second for up to 3 minutes; an unconfirmed refund leaves the order as
+            // it is and fails.
             while (sw.Elapsed < TimeSpan.FromMinutes(3))
             {
                 rawResp = Send(new
@@ -218,6 +216,9 @@ namespace Resto.Front.Api.FenleTia
 
                 Thread.Sleep(1000);
             }
+
+            if (response == null || response.code != "000" || response.status != "PERFORMED")
+                throw new Exception($"Возврат не подтвержден банком: {response?.status}");
 
             data.status = OrderStatusEnum.CANCELED;
             FenleTia.Storage.Save(orderId);
@@ -285,12 +286,12 @@ namespace Resto.Front.Api.FenleTia
                 if (response == null)
                     throw new Exception("Неизвестный тип ответа банка");
 
+                if (response.code != "000")
+                    throw new Exception($"Ошибка от банка: {response.code}");
+
                 if (response.data == null)
                     throw new Exception("Нет связи с Газпромбанком");
 
-
-                if (response.code != "000")
-                    throw new Exception($"Ошибка от банка: {response.code}");
 
                 return new QrResponse() { qr = response.data.payload, response = response };
             }

@@ -16,7 +16,7 @@ namespace Resto.Front.Api.FenleTia
         /// <summary>
         /// Last status read from the bank; Return takes the refunded transaction from here.
         /// </summary>
-        public QrStateResponse state { get; internal set; }
+        public QrStateResponse state { get; set; }
         public bool prepayment { get; set; }
         public bool printed { get; set; }
         public DateTime created { get; set; }

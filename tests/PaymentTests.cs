@@ -110,6 +110,8 @@ namespace Resto.Front.Api.FenleTia.Tests
             WaitFor(() => today.Status == OrderStatus.Closed && settled.Status == OrderStatus.Closed);
             Host.PaymentProcessor.ReturnPayment(900m, today.Id, Torlenia.Id, Guid.NewGuid(), null, null, Host.ReceiptPrinter, Host.ViewManager, null);
             Bank.SettleDay();
+            // The paid record as another terminal syncs it here; the refund takes the bank's trxId from it.
+            Host.CallOperation<string, string>("Resto.Front.Api.FenleTia", "Sync", JsonConvert.SerializeObject(Record(settled)), Host.OtherTerminal.Id);
             Host.PaymentProcessor.ReturnPaymentSilently(600m, settled.Id, Torlenia.Id, Guid.NewGuid(), null, null, Host.ReceiptPrinter, null);
             Assert.Equal(90000, Bank.Transfers[todayTrx].Returned);
             Assert.Equal(60000, Bank.Transfers[settledTrx].Returned);

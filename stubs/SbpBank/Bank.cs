@@ -97,11 +97,11 @@ namespace SbpBank
                 Qr found = Find((string)body["qrcId"]);
                 if (found == null)
                     return Fail("404", "QR не найден");
-                return QrStep(path, found, body, ref status);
+                return QrStep(path, found, body);
             }
         }
 
-        private JObject QrStep(string path, Qr qr, JObject body, ref HttpStatusCode status)
+        private JObject QrStep(string path, Qr qr, JObject body)
         {
             switch (path)
             {
@@ -116,10 +116,7 @@ namespace SbpBank
                         return Reject(qr);
                     Transfer transfer = Transfers[qr.TrxId];
                     if (transfer.Settled)
-                    {
-                        status = HttpStatusCode.BadRequest;
                         return Fail("409", "Операционный день закрыт, доступен только возврат");
-                    }
                     transfer.Returned = transfer.Amount;
                     return Reject(qr);
                 case "merchant/payment/v1/cash-activate-qrc/params":
