@@ -120,9 +120,10 @@ namespace Resto.Front.Api.FenleTia
             if (Settings.Default.process_payment)
             {
                 _logger.Info("Starting process payments", ".ctor");
-                // Polling starts at once with a one-second period; checkQrs reschedules itself
-                // each pass.
-                checkQRTimer = new Timer(checkQrs, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1));
+                // Polling starts once the field holds the timer, with a one-second period;
+                // checkQrs reschedules itself each pass.
+                checkQRTimer = new Timer(checkQrs, null, Timeout.Infinite, Timeout.Infinite);
+                checkQRTimer.Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1));
             }
 
             if (Settings.Default.use_cash_links)
@@ -538,10 +539,10 @@ namespace Resto.Front.Api.FenleTia
             {
                 foreach (CashLink link in CashLinksStorage.GetData())
                 {
-                    // Links added with a null response throw here.
-                    writer.WriteLine(link.number + ": " + link.response.qr);
-                    text += link.number + ": " + link.response.qr + "\r\n";
-                    slip.Add(new XElement("left", link.number + ": " + link.response.response.data.qrcId));
+                    // Links added with a null response are listed with an empty link.
+                    writer.WriteLine(link.number + ": " + link.response?.qr);
+                    text += link.number + ": " + link.response?.qr + "\r\n";
+                    slip.Add(new XElement("left", link.number + ": " + link.response?.response?.data?.qrcId));
                 }
             }
             ctx.vm.ShowOkPopup("Кассовые ссылки добавлены", "После нажатия кнопки ОК откроется папка с файлом Кассовые ссылки.txt\r\n\r\n" + text, null);
@@ -813,8 +814,8 @@ namespace Resto.Front.Api.FenleTia
                     return null;
 
                 decimal sum = GetSum(order);
-                // A zero sum produces no QR; a negative remainder is not rejected here.
-                if (sum == 0m)
+                // A zero or negative remainder produces no QR.
+                if (sum <= 0m)
                     return "Сумма заказа равна нулю";
 
                 QrResponse qrResponse = SBP.GetQr(order, sum, number);

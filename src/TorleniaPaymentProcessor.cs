@@ -132,7 +132,7 @@ namespace Resto.Front.Api.FenleTia
                 if (data == null)
                 {
                     _logger.InfoOrder("Data is null, need to create QR", order, nameof(Pay));
-                    viewManager.ChangeProgressBarMessage("Пожалуйста, дождитесь печати QR кода и произведите оплату");
+                    viewManager?.ChangeProgressBarMessage("Пожалуйста, дождитесь печати QR кода и произведите оплату");
 
                     string number = null;
                     if (Settings.Default.use_cash_links)
@@ -151,7 +151,7 @@ namespace Resto.Front.Api.FenleTia
                                 List<string> options = FenleTia.CashLinksStorage.GetData().Select(a => a.number).ToList();
                                 if (!options.Any())
                                     throw new PaymentActionFailedException("Не создана ни одна кассовая ссылка");
-                                number = viewManager.ShowChooserPopup("Выберите ссылку", options, a => a);
+                                number = viewManager?.ShowChooserPopup("Выберите ссылку", options, a => a);
                                 if (string.IsNullOrEmpty(number))
                                     throw new PaymentActionFailedException("Не выбрана кассовая ссылка");
                                 if (FenleTia.CashLinksStorage.GetData().Any(a => a.number == number))
@@ -367,8 +367,8 @@ namespace Resto.Front.Api.FenleTia
                 return;
             }
 
-            // A null view manager is passed here, so every Pay path reached from here must handle
-            // it being absent.
+            // A null view manager is passed here: Pay shows no progress message and, with no
+            // default cash link, fails as with no link chosen.
             Pay(sum, order, paymentItem, transactionId, pointOfSale, cashier, PluginContext.Operations, printer, null, context);
         }
 

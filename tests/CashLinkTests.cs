@@ -66,6 +66,11 @@ namespace Resto.Front.Api.FenleTia.Tests
             Assert.Contains("AD42", File.ReadAllText(Path.Combine(Host.GetDataStorageDirectoryPath(), "cashlibks.json")));
             PressMenu("ввести кассовые", 3);
             Assert.Empty(Links);
+
+            // The bank can't be reached and the cashier doesn't retry: the link is kept without a QR.
+            Settings.Default["server"] = "http://localhost:1/";
+            Assert.Throws<Win32Exception>(() => PressMenu("ввести кассовые", 0, new NumberInputDialogResult { Number = 1 }, false, "5"));
+            Assert.Contains(Host.ViewManager.Shown, s => s.StartsWith("Кассовые ссылки добавлены") && s.Contains("5: \r\n"));
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace Resto.Front.Api.FenleTia.Tests
 
         protected PluginTest()
         {
+            Settings.Default["server"] = Bank.Url;
             Settings.Default["use_cash_links"] = false;
             Settings.Default["process_payment"] = true;
             Settings.Default["print_on_precheque"] = true;
