@@ -113,7 +113,7 @@ namespace Resto.Front.Api.FenleTia
             // session are no longer polled.
             subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(ctx =>
             {
-                Storage.RemoveAllata();
+                Storage.RemoveAllData();
                 Storage.Save(null);
             }));
 

@@ -178,7 +178,7 @@ namespace Resto.Front.Api.FenleTia
                 Sync(orderId.Value);
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
