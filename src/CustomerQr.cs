@@ -40,8 +40,8 @@ namespace Resto.Front.Api.FenleTia
                     webClient.Headers.Add("Content-Type", "application/json");
                     // A synchronous POST: the calling thread waits until the screen answers or
                     // WebClient times out.
-                    string text2 = webClient.UploadString(uri, jsonString);
-                    _logger.Info("Response: " + text2, "Show");
+                    string response = webClient.UploadString(uri, jsonString);
+                    _logger.Info("Response: " + response, "Show");
                 }
             }
             catch (Exception ex)
@@ -67,8 +67,8 @@ namespace Resto.Front.Api.FenleTia
                 {
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
-                    string text = webClient.UploadString(uri, jsonString);
-                    _logger.Info("Response: " + text, "Hide");
+                    string response = webClient.UploadString(uri, jsonString);
+                    _logger.Info("Response: " + response, "Hide");
                 }
             }
             catch (Exception ex)

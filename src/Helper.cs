@@ -45,9 +45,9 @@ namespace Resto.Front.Api.FenleTia
                 {
                     Mertech.Instance.Clear();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    _logger.Error("Mertech: failed to connect to the display", ex2, "Hide");
+                    _logger.Error("Mertech: failed to connect to the display", ex, "Hide");
                     PluginContext.Operations.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "Torlenia", null);
                 }
             }
@@ -60,9 +60,9 @@ namespace Resto.Front.Api.FenleTia
                     // the Mertech wording.
                     Qr3.Instance.Off();
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    _logger.Error("Mertech: failed to connect to the display", ex3, "Hide");
+                    _logger.Error("Mertech: failed to connect to the display", ex, "Hide");
                     PluginContext.Operations.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "Torlenia", null);
                 }
             }
@@ -83,15 +83,14 @@ namespace Resto.Front.Api.FenleTia
                 {
                     // Only the networked screen needs a rendered image; the serial devices receive
                     // the raw QR string and draw it themselves.
-                    using (QRCodeGenerator qRCodeGenerator = new QRCodeGenerator())
-                    using (QRCodeData data = qRCodeGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1))
-                    using (QRCode qRCode = new QRCode(data))
-                    using (Bitmap bmp = qRCode.GetGraphic(20))
+                    using (QRCodeGenerator generator = new QRCodeGenerator())
+                    using (QRCodeData data = generator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1))
+                    using (QRCode qrCode = new QRCode(data))
+                    using (Bitmap bmp = qrCode.GetGraphic(20))
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
                         bmp.Save(memoryStream, ImageFormat.Gif);
-                        byte[] data2 = memoryStream.ToArray();
-                        CustomerQr.Show(Properties.Settings.Default.before_qr_text, sum, data2);
+                        CustomerQr.Show(Properties.Settings.Default.before_qr_text, sum, memoryStream.ToArray());
                     }
                 }
                 if (Properties.Settings.Default.qr_display_type == 3)
