@@ -66,8 +66,7 @@ namespace Resto.Front.Api.FenleTia
                 list.Add(2);
                 list.Add(242);
                 list.Add(3);
-                byte[] command = list.ToArray();
-                Send(command);
+                Send(list.ToArray());
             }
             catch (Exception ex)
             {
@@ -79,8 +78,7 @@ namespace Resto.Front.Api.FenleTia
         {
             try
             {
-                byte[] command = new byte[7] { 2, 240, 3, 67, 76, 83, 3 };
-                Send(command);
+                Send(new byte[] { 2, 240, 3, 67, 76, 83, 3 });
             }
             catch (Exception ex)
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -65,12 +64,9 @@ namespace Resto.Front.Api.FenleTia
         {
             try
             {
-                List<byte> list = new List<byte>();
                 // The QR payload is sent as UTF-8 text between the [QR] prefix and the CRLF
                 // terminator.
-                list.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-                byte[] command = list.ToArray();
-                Send(command);
+                Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
             }
             catch (Exception ex)
             {
@@ -82,10 +78,7 @@ namespace Resto.Front.Api.FenleTia
         {
             try
             {
-                List<byte> list = new List<byte>();
-                list.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                byte[] command = list.ToArray();
-                Send(command);
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (Exception ex)
             {
@@ -97,10 +90,7 @@ namespace Resto.Front.Api.FenleTia
         {
             try
             {
-                List<byte> list = new List<byte>();
-                list.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                byte[] command = list.ToArray();
-                Send(command);
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (Exception ex)
             {
@@ -112,10 +102,7 @@ namespace Resto.Front.Api.FenleTia
         {
             try
             {
-                List<byte> list = new List<byte>();
-                list.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                byte[] command = list.ToArray();
-                Send(command);
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (Exception ex)
             {
