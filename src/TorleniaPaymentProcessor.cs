@@ -168,12 +168,12 @@ namespace Resto.Front.Api.FenleTia
                         throw new PaymentActionFailedException("Ошибка при создании QR");
 
                     XElement receiptDocument = new XElement("doc");
-                    System.Xml.Linq.XElement before = new XElement(Settings.Default.before_qr_size);
+                    XElement before = new XElement(Settings.Default.before_qr_size);
                     before.Add(new XElement("center", Settings.Default.before_qr_text));
-                    System.Xml.Linq.XElement after = new XElement(Settings.Default.after_qr_size);
+                    XElement after = new XElement(Settings.Default.after_qr_size);
                     after.Add(new XElement("center", Settings.Default.after_qr_text));
                     receiptDocument.Add(before);
-                    System.Xml.Linq.XElement qr = new XElement("qrcode", response.qr);
+                    XElement qr = new XElement("qrcode", response.qr);
                     qr.SetAttributeValue("size", Settings.Default.qrsize);
                     receiptDocument.Add(qr);
                     receiptDocument.Add(after);
@@ -259,7 +259,7 @@ namespace Resto.Front.Api.FenleTia
                     }
                     if (state == null)
                     {
-                        _logger.InfoOrder($"Failed on get order state. Tries remain {tries}/{10}", order, nameof(Pay));
+                        _logger.InfoOrder($"Failed on get order state. Tries remain {tries}/10", order, nameof(Pay));
                         tries--;
                         if (tries <= 0)
                             throw new PaymentActionFailedException("Не удалось получить статус банковского заказа. Нет связи с Газпромбанком", true);
